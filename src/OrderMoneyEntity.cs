@@ -59,6 +59,7 @@ public class OrderMoneyEntity : OrderMoneyObject, ICreationAuditedObject, IModif
         Discount? discount = null
     ) : base(id, discount: null)
     {
+        Id = id;
         OrderId = orderId;
         // A null discount becomes EmptyDiscount.Zero, so ExtraDiscount is never null after this
         // constructor.

@@ -1,7 +1,6 @@
 using Melteria.Ris.Order;
 using Volo.Abp.EventBus.Local;
 using Melteria.Ris.Enums;
-using Melteria.Ris.Entities.OrderMoney.Events;
 using Melteria.Ris.Args.Order;
 using Microsoft.Extensions.Logging;
 using System;
@@ -59,8 +58,9 @@ public class OrderMoneyManager : DomainService
     {
         var orderMoneyRepository = LazyServiceProvider.LazyGetRequiredService<IRepository<OrderMoneyEntity, Guid>>();
         // Only the first order money found for the order is used. When none exists, a new one is
-        // built and then passed to UpdateAsync, not InsertAsync.
+        // built and inserted.
         var orderMoney = (await orderMoneyRepository.GetQueryableAsync()).FirstOrDefault(m => m.OrderId == orderId);
+        var isNew = orderMoney is null;
 
         if (orderMoney is null)
             orderMoney = OrderMoneyEntity.Create(GuidGenerator.Create(), orderId, userShiftId);
@@ -70,23 +70,22 @@ public class OrderMoneyManager : DomainService
             orderMoney.AddServiceLineItem(lineItem);
         });
         
-        return await orderMoneyRepository.UpdateAsync(orderMoney);
+        return isNew ? await orderMoneyRepository.InsertAsync(orderMoney) : await orderMoneyRepository.UpdateAsync(orderMoney);
     }
 
     public async Task<OrderMoneyEntity> UpdateAsync(Guid orderId, decimal paidAmount, Guid? userShiftId)
     {
         var orderMoneyRepository = LazyServiceProvider.LazyGetRequiredService<IRepository<OrderMoneyEntity, Guid>>();
         var orderMoney = (await orderMoneyRepository.GetQueryableAsync()).FirstOrDefault(m => m.OrderId == orderId);
+        var isNew = orderMoney is null;
 
         if (orderMoney is null)
             orderMoney = OrderMoneyEntity.Create(GuidGenerator.Create(), orderId, userShiftId);
 
-        // Both calls use the same amount, so the paid total ends where it started, as far as these
-        // two methods mirror each other.
+        // The amount is added to what was paid before.
         orderMoney.IncreasePaidAmount(new (paidAmount, Currency.Egp));
-        orderMoney.DecreasePaidAmount(new (paidAmount, Currency.Egp));
 
-        return await orderMoneyRepository.UpdateAsync(orderMoney);
+        return isNew ? await orderMoneyRepository.InsertAsync(orderMoney) : await orderMoneyRepository.UpdateAsync(orderMoney);
     }
 
     public async Task<OrderMoneyEntity> RemoveServiceLineItemAsync(Guid orderId, Guid serviceId)

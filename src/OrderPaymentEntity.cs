@@ -1,12 +1,9 @@
-using Melteria.Ris.Entities.Orders.Events;
-using Melteria.Ris.Entities.Orders.Payments.Rules;
 using Melteria.Ris.Order;
 using Melteria.Ris.Enums;
 using Melteria.Ris.Reservation;
 using System;
 using Volo.Abp;
 using Volo.Abp.Domain.Entities.Auditing;
-using Volo.Abp.Domain.Entities.Events.Distributed;
 using Volo.Abp.DependencyInjection;
 
 namespace Melteria.Ris;

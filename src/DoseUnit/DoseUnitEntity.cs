@@ -28,6 +28,7 @@ public class DoseUnitEntity : FullAuditedEntity<int>
     }
 
     public DoseUnitEntity(int id, string name, string symbol, string? description = null, bool isActive = true, int sortOrder = 0)
+        : base(id)
     {
         Name = name;
         Symbol = symbol;

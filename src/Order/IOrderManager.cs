@@ -36,16 +36,16 @@ public interface IOrderManager : IDomainService, ITransientDependency
     /// By default an advance payment is recorded in cash. The payment is returned together with the
     /// updated order.
     /// </summary>
-    Task<Result<(OrderEntity entity, OrderPaymentEntity)>> AddOrderPayment(Money amount, OrderEntity entity, Guid? userShiftId, Enums.PaymentMethodEnum paymentMethod = Enums.PaymentMethodEnum.Cash, Enums.PaymentTypeEnum paymentType = Enums.PaymentTypeEnum.Advance);
-    Task<Result<(OrderEntity entity, OrderPaymentEntity)>> AddOrderRefund(Money amount, OrderEntity entity, Guid? userShiftId,
+    Task<Result<(OrderEntity order, OrderPaymentEntity payment)>> AddOrderPayment(Money amount, OrderEntity entity, Guid? userShiftId, Enums.PaymentMethodEnum paymentMethod = Enums.PaymentMethodEnum.Cash, Enums.PaymentTypeEnum paymentType = Enums.PaymentTypeEnum.DownPayment);
+    Task<Result<(OrderEntity order, OrderPaymentEntity refundPayment)>> AddOrderRefund(Money amount, OrderEntity entity, Guid? userShiftId,
         Enums.PaymentMethodEnum paymentMethod, Guid? refundReasonId, string refundReason, string comment);
     /// <summary>
     /// Returns the total amount moved, each order payment paired with the reservation payment it
     /// came from, and the updated order.
     /// </summary>
-    Task<Result<(decimal TotalTransferredAmount,
+    Task<Result<(decimal totalTransferred,
                 IReadOnlyList<(OrderPaymentEntity OrderPayment, Reservation.ReservationPaymentEntity ReservationPayment)> 
-                    TransferDetails, OrderEntity entity)>> 
+                    CreatedPayments, OrderEntity Order)>> 
             TransferReservationPaymentsToOrderAsync(Guid orderId, IEnumerable<Guid> reservationIds);
     Task<Result<IReadOnlyCollection<OrderServiceLineItem>>> GetOrderOrderServiceLineItemsAsync(Guid orderId);
     /// <summary>

@@ -3,31 +3,13 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using FluentResults;
-using Melteria.ConfigurationMasterdata;
 using Melteria.Masterdata.Extensions;
-using Melteria.Ris.Accounting.BillableItemAssociation;
-using Melteria.Ris.Args.BillableItem;
-using Melteria.Ris.Args.Bodypart;
 using Melteria.Ris.Args.Order;
-using Melteria.Ris.Args.Registration;
-using Melteria.Ris.Args.ReportFavoriteTemplate;
 using Melteria.Ris.Enums;
-using Melteria.Ris.Examination;
 using Melteria.Ris.LocalEventArgs;
 using Melteria.Ris.Localization;
-using Melteria.Ris.Masterdata.StaffMasterdata.Radiologists;
 using Melteria.Ris.Order;
-using Melteria.Ris.Order.Reports;
-using Melteria.Ris.Order.Rules;
-using Melteria.Ris.Organization;
-using Melteria.Ris.Patient;
-using Melteria.Ris.Printing.RuleEngine;
-using Melteria.Ris.Reports;
 using Melteria.Ris.Reservation;
-using Melteria.Ris.ServiceOrderProcessing.RadiologyServices;
-using Melteria.Ris.Settings;
-using Melteria.Ris.UserMessages;
-using Melteria.ShortMessage.Application.Queues.Recipients;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Localization;
 using Microsoft.Extensions.Logging;
@@ -87,25 +69,18 @@ namespace Melteria.Ris.Order
                 .Where(x => !x.IsDeleted)
                 .Include(x => x.Patient)
                 .Include(x => x.Services)
-                     .ThenInclude(x => x.Radiologist)
                 .WhereIf(args.PatientId is not null, x => x.Patient.Id == args.PatientId)
                 .WhereIf(!args.PatientName.IsNullOrEmpty(), x => x.Patient.Name.Contains(args.PatientName!))
                 .WhereIf(!args.PatientCode.IsNullOrEmpty(), x => x.Patient.Code.Contains(args.PatientCode!))
-                .WhereIf(args.OrganisationId is not null, x => x.Organization.Id == args.OrganisationId)
                 .WhereIf(args.OrderDateFrom.HasValue, x => x.OrderDate >= orderDateFrom)
                 .WhereIf(args.OrderDateTo.HasValue, x => x.OrderDate <= orderDateTo)
-                .WhereIf(args.ExaminationId is not null, x => x.Services.Any(x => x.ExaminationId == args.ExaminationId))
+                .WhereIf(args.ExaminationId is not null, x => x.Services.Any(x => x.ServiceId == args.ExaminationId))
                 .WhereIf(!args.OrderCode.IsNullOrEmpty(), x => x.Code.Contains(args.OrderCode!))
                 .WhereIf(args.OrderStatus is not null, x => args.OrderStatus.Contains(x.Status))
-                .WhereIf(args.StationId is not null, x => x.StationId == args.StationId)
-                .WhereIf(args.Modality is not null, x => x.Services.Any(s => s.Modality == args.Modality))
+                .WhereIf(args.Modality is not null, x => x.Services.Any(s => s.ModalityId == args.Modality))
                 .WhereIf(args.ReserevrationId is not null, x => x.Services.Any(s => s.ReservationId == args.ReserevrationId))
-                .WhereIf(CurrentUser.UserId.HasValue && args.IsRequestedByLoggedInUser, x => x.RequestedBy.Id == CurrentUser.UserId)
-                .WhereIf(CurrentUser.UserId.HasValue && args.IsDischargedByLoggedInUser, x => x.DischargedBy.Id == CurrentUser.UserId)
-                .WhereIf(CurrentUser.UserId.HasValue && args.IsReportedByLoggedInUser, x => x.ReportedBy.Id == CurrentUser.UserId)
-                .WhereIf(args.IsRequestedByLoggedInUser == false, x => x.RequestedBy.Id != CurrentUser.UserId)
-                .WhereIf(args.IsDischargedByLoggedInUser == false, x => x.DischargedBy.Id != CurrentUser.UserId)
-                .WhereIf(args.IsReportedByLoggedInUser == false, x => x.ReportedBy.Id != CurrentUser.UserId)
+                .WhereIf(CurrentUser.Id.HasValue && args.IsRequestedByLoggedInUser, x => x.CreatorId == CurrentUser.Id)
+                .WhereIf(args.IsRequestedByLoggedInUser == false, x => x.CreatorId != CurrentUser.Id)
                 .WhereIf(args.IsUrgent, x => x.UrgentRequest == true)
                 .WhereIf
                 (
@@ -118,11 +93,6 @@ namespace Melteria.Ris.Order
                 x => x.OrderDate.Year == orderDateFrom.Year &&
                     x.OrderDate.Month == orderDateFrom.Month &&
                     x.OrderDate.Day == orderDateFrom.Day
-                )
-                .WhereIf(
-                args.RequestingForceUpdateUserInfo,
-                x => x.Services.Any(s => s.ForceUpdateUserHistoryList
-                            .Any(ft => ft.RequestingUserId == args.RequestingUserId && !ft.IsDeleted))
                 )
                 .WhereIf(
                     args.Prioritys is not null && args.Prioritys.Length > 0,
@@ -140,45 +110,29 @@ namespace Melteria.Ris.Order
             var orderDateTo = args.OrderDateTo ?? DateTime.UtcNow.Date;
 
             // The filters mirror CreateFilteredQuery, with extra includes for the details view and
-            // a few additional criteria (portal access, IsDeleted, referring physician). A filter
+            // a few additional criteria (IsDeleted, referring physician). A filter
             // added to one query is not picked up by the other.
             var filteredQuery = queryable
                 .Where(x => !x.IsDeleted)
                 .Include(x => x.Patient)
-                .Include(x => x.Services).ThenInclude(x => x.Examination)
-                .Include(x => x.Services).ThenInclude(x => x.Radiologist)
-                .Include(x => x.Services).ThenInclude(x => x.RadiologyAssistant)
-                .Include(x => x.Services).ThenInclude(x => x.ReportingStudent)
-                .Include(x => x.Services).ThenInclude(x => x.RadiologyModality)
                 .Include(x => x.OrderMoney)
-                .Include(x => x.OrderReports)
-                .Include(x => x.Supervisor)
-                .Include(x => x.DiagnosisInfo.States)
                 .Include(x => x.Patient)
-                .Include(x => x.CreatedBy)
                 .Include(x => x.ReferringPhysician)
                 .WhereIf(args.PatientId is not null, x => x.Patient.Id == args.PatientId)
                 .WhereIf(!args.PatientName.IsNullOrEmpty(), x => x.Patient.Name.Contains(args.PatientName!))
                 .WhereIf(!args.PatientCode.IsNullOrEmpty(), x => x.Patient.Code.Contains(args.PatientCode!))
-                .WhereIf(args.OrganisationId is not null, x => x.Organization.Id == args.OrganisationId)
                 .WhereIf(args.OrderDateFrom.HasValue, x => x.OrderDate >= orderDateFrom)
                 .WhereIf(args.OrderDateTo.HasValue, x => x.OrderDate <= orderDateTo)
-                .WhereIf(args.ExaminationId is not null, x => x.Services.Any(x => x.ExaminationId == args.ExaminationId))
+                .WhereIf(args.ExaminationId is not null, x => x.Services.Any(x => x.ServiceId == args.ExaminationId))
                 .WhereIf(!args.OrderCode.IsNullOrEmpty(), x => x.Code.Contains(args.OrderCode!))
                 .WhereIf(args.OrderStatus is not null, x => args.OrderStatus.Contains(x.Status))
-                .WhereIf(args.StationId is not null, x => x.StationId == args.StationId)
-                .WhereIf(args.PortalSearch is not null, x => x.Patient.HasPortalAccess == args.PortalSearch)
                 .WhereIf(args.IsDeleted is not null, x => x.IsDeleted == args.IsDeleted)
-                .WhereIf(args.Modality != null, x => x.Services.Any(s => s.Modality == args.Modality))
+                .WhereIf(args.Modality != null, x => x.Services.Any(s => s.ModalityId == args.Modality))
                 .WhereIf(args.ReserevrationId is not null, x => x.Services.Any(s => s.ReservationId == args.ReserevrationId))
-                .WhereIf(CurrentUser.UserId.HasValue && args.IsRequestedByLoggedInUser, x => x.RequestedBy.Id == CurrentUser.UserId)
-                .WhereIf(args.ReferringPhysicianId.HasValue, x => x.ReferringPhysician.ReferenceId == args.ReferringPhysicianId)
+                .WhereIf(CurrentUser.Id.HasValue && args.IsRequestedByLoggedInUser, x => x.CreatorId == CurrentUser.Id)
+                .WhereIf(args.ReferringPhysicianId.HasValue, x => x.ReferringPhysician.Id == args.ReferringPhysicianId)
                 .WhereIf(args.ReferringPhysicianName != null, x => x.ReferringPhysician.Name == args.ReferringPhysicianName)
-                .WhereIf(CurrentUser.UserId.HasValue && args.IsDischargedByLoggedInUser, x => x.DischargedBy.Id == CurrentUser.UserId)
-                .WhereIf(CurrentUser.UserId.HasValue && args.IsReportedByLoggedInUser, x => x.ReportedBy.Id == CurrentUser.UserId)
-                .WhereIf(args.IsRequestedByLoggedInUser == false, x => x.RequestedBy.Id != CurrentUser.UserId)
-                .WhereIf(args.IsDischargedByLoggedInUser == false, x => x.DischargedBy.Id != CurrentUser.UserId)
-                .WhereIf(args.IsReportedByLoggedInUser == false, x => x.ReportedBy.Id != CurrentUser.UserId)
+                .WhereIf(args.IsRequestedByLoggedInUser == false, x => x.CreatorId != CurrentUser.Id)
                 .WhereIf(args.IsUrgent, x => x.UrgentRequest == true)
                 .WhereIf
                 (
@@ -193,15 +147,30 @@ namespace Melteria.Ris.Order
                     x.OrderDate.Day == orderDateFrom.Day
                 )
                 .WhereIf(
-                args.RequestingForceUpdateUserInfo,
-                x => x.Services.Any(s => s.ForceUpdateUserHistoryList
-                            .Any(ft => ft.RequestingUserId == args.RequestingUserId && !ft.IsDeleted))
-                )
-                .WhereIf(
                     args.Prioritys is not null && args.Prioritys.Length > 0,
                     x => args.Prioritys!.Contains(x.Priority)
                 )
-                .WhereIf(!args.ReferringPhysician.IsNullOrEmpty(), x => x.ReferringPhysician!.Name.Contains(args.ReferringPhysician!));
+                .WhereIf(!args.ReferringPhysician.IsNullOrEmpty(), x => x.ReferringPhysician!.Name.Contains(args.ReferringPhysician!))
+                .SelectMany(x => x.Services, (order, service) => new OrderServiceDirArgs
+                {
+                    OrderId = order.Id,
+                    OrderCode = order.Code,
+                    OrderDate = order.OrderDate,
+                    OrderStatus = order.Status,
+                    PatientId = order.Patient.Id,
+                    PatientName = order.Patient.Name,
+                    PatientCode = order.Patient.Code,
+                    ReferringPhysicianName = order.ReferringPhysician.Name,
+                    OrderServiceId = service.OrderServiceId,
+                    ServiceId = service.ServiceId,
+                    ServiceName = service.ServiceName,
+                    BranchName = service.BranchName,
+                    RoomName = service.RoomName,
+                    ModalityName = service.ModalityName,
+                    ServiceStatus = service.Status,
+                    ShowOnWorklist = service.ShowOnWorklist,
+                    SuspendJobOrder = service.SuspendJobOrder
+                });
 
             return Result.Ok(filteredQuery);
         }
@@ -312,9 +281,8 @@ namespace Melteria.Ris.Order
         public async Task<Result<OrderEntity>> UpdateVisitExtraInputsAsync(OrderEntity entity, List<CreateUpdateOrderProviderExtraInputArgs>? extraInputs)
         {
             if (entity.Status > OrderStatusEnum.Ris_InProgress) return Result.Fail(Localizer["ErrorCode:Ris:412", Localizer[$"{entity.Status}"]]);
-            // Unlike the other update methods, extraInputs is not checked for null before Select
-            // is called on it.
-            entity.AddOrderProviderExtraInputs(extraInputs.Select(x => OrderProviderExtraInputEntity.Create(x)).ToList());
+            // As in the other update methods, a null list is passed on as null.
+            entity.AddOrderProviderExtraInputs(extraInputs?.Select(x => OrderProviderExtraInputEntity.Create(x)).ToList());
 
             var updatedEntity = await Repository.UpdateAsync(entity);
 
@@ -369,7 +337,7 @@ namespace Melteria.Ris.Order
             OrderEntity entity,
             Guid? userShiftId,
             PaymentMethodEnum paymentMethod = PaymentMethodEnum.Cash,
-            PaymentTypeEnum paymentType = PaymentTypeEnum.Downpayment)
+            PaymentTypeEnum paymentType = PaymentTypeEnum.DownPayment)
         {
             var paymentId = GuidGenerator.Create();
 
@@ -452,7 +420,7 @@ namespace Melteria.Ris.Order
                     // Fetch unclaimed payments for these reservations
                     var allReservationPayments = await reservationPaymentRepo.GetListAsync(
                         p => reservationIds.Contains(p.ReservationId) &&
-                             p.Status == ReservationPaymentStatus.Active);
+                             p.Status == ReservationPaymentStatusEnum.OnReservation);
 
                     // An empty result is returned with a null order, because the order has not
                     // been loaded yet at this point. Callers must expect Order to be null when
@@ -543,12 +511,9 @@ namespace Melteria.Ris.Order
                             autoSave: true
                         );
 
-                    // The logged count is the number of fetched payments, not the number
-                    // transferred, so it can exceed createdPayments.Count when the loop stops
-                    // early.
                     Logger.LogInformation(
                         "Transferred {Count} reservation payments totaling {Amount} to order {OrderId}",
-                        allReservationPayments.Count,
+                        createdPayments.Count,
                         totalAmount,
                         orderId
                     );

@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using Melteria.Ris.Shared.BusinessCheckRules;
-using Melteria.Ris.Shared.Extensions;
 using Volo.Abp.Domain.Values;
 
 namespace Melteria.Ris.OrderService;

@@ -4,8 +4,6 @@ using Melteria.Ris.Enums;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Melteria.Ris.Shared.BusinessCheckRules;
-using Melteria.Ris.Shared.Extensions;
 using Volo.Abp.Domain.Entities.Auditing;
 
 using Volo.Abp.MultiTenancy;

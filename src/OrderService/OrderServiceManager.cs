@@ -239,7 +239,6 @@ namespace Melteria.Ris.OrderService
             var filteredQuery = lambda
                             .Where(s => (!args.OrderId.HasValue || s.Order.OrderId == args.OrderId)
                                     && (args.ServiceList == null || args.ServiceList.Contains(s.ServiceId))
-                                    && (args.ServiceCode == null || (s.ServiceCode != null && s.ServiceCode.Contains(args.ServiceCode)))
                                     && (args.ServiceName == null || s.ServiceName.Contains(args.ServiceName))
                                     && (!args.ModalityId.HasValue || s.Modality.Id == args.ModalityId)
                                     && (!args.OrderServiceStatus.HasValue || s.OrderServiceStatus == args.OrderServiceStatus)
@@ -247,27 +246,11 @@ namespace Melteria.Ris.OrderService
                                     && (Modules.Ris.RisPermissions.Orders.Cancel != args.CancelOrder || s.OrderServiceStatus != OrderServiceStatusEnum.Cancelled)
                                     && (!args.StartCreationTime.HasValue || s.CreationTime >= args.StartCreationTime)
                                     && (!args.EndCreationTime.HasValue || s.CreationTime <= args.EndCreationTime)
-                                    && (args.Rooms == null || args.Rooms.Contains(s.Room.Code))
-                                    && (args.BranchesCodes == null || s.Branch != null && args.BranchesCodes.Contains(s.Branch.Code))
+                                    && (args.Rooms == null || args.Rooms.Contains(s.Room.Id))
+                                    && (args.BranchesCodes == null || s.Branch != null && args.BranchesCodes.Contains(s.Branch.Id))
                             )
-                            .WhereIf(!string.IsNullOrEmpty(args.DoctorName), s => EF.Functions.Like(s.ProviderNameEn.ToLower() + s.ProviderNameAr.ToLower(), args.DoctorName.ToLower()))
+                            .WhereIf(!string.IsNullOrEmpty(args.DoctorName), s => EF.Functions.Like(s.ProviderName.ToLower(), args.DoctorName.ToLower()))
                             .WhereIf(!string.IsNullOrEmpty(args.AccessionNumber), s => s.WorklistItems.Any(wl => wl.AccessionNumber == args.AccessionNumber));
-
-            if (args.WorkingAreaId.HasValue)
-            {
-
-                // Only Pending services invoiced at the working area are kept. Uncovered services
-                // (no coverage plan, or nothing covered) also need an outstanding order balance
-                // above zero. Covered services are kept whatever the balance.
-                filteredQuery = filteredQuery.Where(s => (s.InvoicingBranch == args.WorkingAreaId
-                                                            && s.OrderServiceStatus == OrderServiceStatusEnum.Pending
-                                                            && (s.Invoice.TotalCovered == 0 || s.CoveragePlan == null)
-                                                            && s.Order.OrderMoney.Balance > 0)
-                                                        || (s.InvoicingBranch == args.WorkingAreaId
-                                                            && s.OrderServiceStatus == OrderServiceStatusEnum.Pending
-                                                            && (s.Invoice.TotalCovered > 0 || s.CoveragePlan != null)));
-            }
-
 
             if (args.PatientId.HasValue)
             {
@@ -275,20 +258,17 @@ namespace Melteria.Ris.OrderService
                 // is reached by joining to the order.
                 filteredQuery = from orderService in filteredQuery
                                 join order in (await _orderRepository.GetQueryableAsync()) on orderService.Order.OrderId equals order.Id
-                                where order.PatientMasterDataGeneralInformation.Id == args.PatientId
+                                where order.Patient.Id == args.PatientId
                                 select orderService;
             }
 
             // All supplied patient fields must match the same order's patient.
-            if (args.NationalId.HasValue || args.PatientMobile.HasValue || args.PatientEid != null || args.PatientName != null || args.PatientCode != null)
+            if (args.PatientName != null || args.PatientCode != null)
             {
                 filteredQuery = from orderService in filteredQuery
                                 join order in (await _orderRepository.GetQueryableAsync()) on orderService.Order.OrderId equals order.Id
-                                where (!args.NationalId.HasValue || order.PatientMasterDataGeneralInformation.NationalId == args.NationalId)
-                                    && (!args.PatientMobile.HasValue || order.PatientMasterDataGeneralInformation.PhoneNumber == args.PatientMobile)
-                                    && (args.PatientEid == null || order.PatientMasterDataGeneralInformation.Eid == args.PatientEid)
-                                    && (args.PatientName == null || order.PatientMasterDataGeneralInformation.Name == args.PatientName)
-                                    && (args.PatientCode == null || order.PatientMasterDataGeneralInformation.Code == args.PatientCode)
+                                where (args.PatientName == null || order.Patient.Name == args.PatientName)
+                                    && (args.PatientCode == null || order.Patient.Code == args.PatientCode)
                                 select orderService;
             }
 
@@ -308,7 +288,7 @@ namespace Melteria.Ris.OrderService
             // service matches on the accession number or on any of the listed StudyUids.
             var filteredQuery = lambda.Where(s => (args.AccessionNumber == null || s.WorklistItems.Any(wl => wl.AccessionNumber == args.AccessionNumber))
                 || (args.StudyUids != null && s.WorklistItems.Any(wl => args.StudyUids.Contains(wl.StudyUid.Value))))
-                .Where(s => (IgnoreBranchFilter(args) || (args.BranchIds == null || args.BranchIds.Contains(s.Branch.Code))))
+                .Where(s => (IgnoreBranchFilter(args) || (args.BranchIds == null || args.BranchIds.Contains(s.Branch.Id))))
                 .Where(s => (IgnoreDateFilter(args) || (s.CreationTime > dateFrom && s.CreationTime < dateTo)));
 
             // Get the orders for the filtered services
@@ -321,14 +301,14 @@ namespace Melteria.Ris.OrderService
                 // mobile-number list narrows the result further when it is not empty.
                 if (args.MobileNumberPatientIds?.Any() == true)
                 {
-                    ordersQuery = ordersQuery.Where(o => o.PatientMasterDataGeneralInformation.Id == args.PatientId &&
-                                                    o.PatientMasterDataGeneralInformation.Code == args.PatientCode &&
-                                                    args.MobileNumberPatientIds.Contains(o.PatientMasterDataGeneralInformation.Id));
+                    ordersQuery = ordersQuery.Where(o => o.Patient.Id == args.PatientId &&
+                                                    o.Patient.Code == args.PatientCode &&
+                                                    args.MobileNumberPatientIds.Contains(o.Patient.Id));
                 }
                 else
                 {
-                    ordersQuery = ordersQuery.Where(o => o.PatientMasterDataGeneralInformation.Id == args.PatientId &&
-                                                                o.PatientMasterDataGeneralInformation.Code == args.PatientCode);
+                    ordersQuery = ordersQuery.Where(o => o.Patient.Id == args.PatientId &&
+                                                                o.Patient.Code == args.PatientCode);
                 }
 
             }
@@ -341,19 +321,19 @@ namespace Melteria.Ris.OrderService
                 {
                     // Only the order's first service is checked against the filtered services.
                     // With both lists given, a match on either the id or the code is enough.
-                    ordersQuery = ordersQuery.Where(o => orderServiceIds.Contains(o.OrderServices.FirstOrDefault().Id) &&
-                                                            (args.PatientIds.Contains(o.PatientMasterDataGeneralInformation.Id) ||
-                                                               args.PatientCodes.Contains(o.PatientMasterDataGeneralInformation.Code)));
+                    ordersQuery = ordersQuery.Where(o => orderServiceIds.Contains(o.Services.FirstOrDefault().OrderServiceId) &&
+                                                            (args.PatientIds.Contains(o.Patient.Id) ||
+                                                               args.PatientCodes.Contains(o.Patient.Code)));
                 }
                 else if (args.PatientIds != null)
                 {
-                    ordersQuery = ordersQuery.Where(o => orderServiceIds.Contains(o.OrderServices.FirstOrDefault().Id) &&
-                                                            args.PatientIds.Contains(o.PatientMasterDataGeneralInformation.Id));
+                    ordersQuery = ordersQuery.Where(o => orderServiceIds.Contains(o.Services.FirstOrDefault().OrderServiceId) &&
+                                                            args.PatientIds.Contains(o.Patient.Id));
                 }
                 else if (args.PatientCodes != null)
                 {
-                    ordersQuery = ordersQuery.Where(o => orderServiceIds.Contains(o.OrderServices.FirstOrDefault().Id) &&
-                                                            args.PatientCodes.Contains(o.PatientMasterDataGeneralInformation.Code));
+                    ordersQuery = ordersQuery.Where(o => orderServiceIds.Contains(o.Services.FirstOrDefault().OrderServiceId) &&
+                                                            args.PatientCodes.Contains(o.Patient.Code));
                 }
 
             }

@@ -34,7 +34,7 @@ public interface IReservationManager : IDomainService, ITransientDependency
     #endregion
     #region Update
     public Task<Result<ReservationEntity>> UpdateAsync(ReservationEntity entity, UpdateReservationArgs input);
-    public Task<Result> UpdateManyAsync(IEnumerable<(ReservationEntity entity, UpdateReservationArgs input)> inputs);
+    public Task<Result> UpdateManyAsync(IEnumerable<(ReservationEntity Entity, UpdateReservationArgs Args)> inputs);
     public Task<Result<ReservationEntity>> UpdateStatusAsync(Guid id, ReservationStatusEnum status);
     /// <summary>
     /// Service ids narrow the status change to those ordered services inside the given
@@ -51,12 +51,12 @@ public interface IReservationManager : IDomainService, ITransientDependency
     #endregion
     #region General
     public Task<Result> ChangeOrderReservationsStatusAsync(
-        List<(Guid orderId, Guid reservationId)> reservations,
+        List<(Guid ReservationId, Guid ServiceId)> reservations,
         ReservationStatusEnum status);
     public Task<Result> ChangeReservationServicesStatusAsync(Guid reservationId, List<Guid> serviceIds,
         ReservationStatusEnum status);
     public Task<Result> ResetOrderReservationsStatusAsync(
-        List<(Guid orderId, Guid reservationId)> reservations);
+        List<(Guid ReservationId, Guid ServiceId)> reservations);
     public Task<Result> ResetOrderedReservationServicesStatusAsync(
          Guid reservationId,
          List<Guid> serviceIds);

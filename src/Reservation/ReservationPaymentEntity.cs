@@ -1,7 +1,6 @@
 using System;
 using JetBrains.Annotations;
 using Melteria.Ris.Enums;
-using Melteria.Ris.Shared.BusinessCheckRules;
 using Volo.Abp;
 using Volo.Abp.Domain.Entities;
 using Volo.Abp.Domain.Entities.Auditing;

@@ -39,6 +39,43 @@ public class ReservationServiceEntity : FullAuditedEntity<Guid>, ISoftDelete
     public Guid? PerformingPhysicianId { get; internal set; }
     public string PerformingPhysicianName { get; internal set; }
     public virtual ReservationEntity Reservation { get; set; }
+
+    private ReservationServiceEntity()
+    {
+    }
+
+    public ReservationServiceEntity(Guid id, Guid reservationId, Guid roomId, string roomName, Guid providerId,
+        string providerName, Guid coveragePlanId, string coveragePlanName, Guid coveragePlanServiceId, Guid serviceId,
+        string serviceName, decimal insurancePrice, decimal patientPrice, decimal totalPrice,
+        bool requiredPerformaingPhyscian, decimal timeConsumed, bool refundable, decimal refundablePercentage,
+        decimal? referenceServicePrice, string providerInactiveNotice, string coveragePlanSuspensionNotes,
+        string preparation, Guid? performingPhysicianId, string performingPhysicianName) : base(id)
+    {
+        ReservationId = reservationId;
+        RoomId = roomId;
+        RoomName = roomName;
+        ProviderId = providerId;
+        ProviderName = providerName;
+        CoveragePlanId = coveragePlanId;
+        CoveragePlanName = coveragePlanName;
+        CoveragePlanServiceId = coveragePlanServiceId;
+        ServiceId = serviceId;
+        ServiceName = serviceName;
+        SetInsurancePrice(insurancePrice);
+        SetPatientPrice(patientPrice);
+        SetTotalPrice(totalPrice);
+        RequiredPerformaingPhyscian = requiredPerformaingPhyscian;
+        TimeConsumed = timeConsumed;
+        Refundable = refundable;
+        SetRefundablePercentage(refundablePercentage);
+        SetReferenceServicePrice(referenceServicePrice);
+        ProviderInactiveNotice = providerInactiveNotice;
+        CoveragePlanSuspensionNotes = coveragePlanSuspensionNotes;
+        Preparation = preparation;
+        PerformingPhysicianId = performingPhysicianId;
+        PerformingPhysicianName = performingPhysicianName;
+    }
+
     public void SetPatientPrice(decimal value)
     {
         // Rounding to 5 places keeps stored values stable, for example 12.3456789 becomes

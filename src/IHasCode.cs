@@ -1,0 +1,6 @@
+namespace Melteria.Ris;
+
+public interface IHasCode
+{
+    string Code { get; }
+}

@@ -1,0 +1,26 @@
+using Microsoft.Extensions.Options;
+using Volo.Abp.DependencyInjection;
+
+namespace Melteria.Ris.Scheduling;
+
+/// <summary>
+/// Settings of the section "Ris:ClinicTimeZone".
+/// </summary>
+public class ClinicTimeZoneOptions
+{
+    /// <summary>
+    /// An IANA or Windows time zone id, such as "Africa/Cairo".
+    /// </summary>
+    public string TimeZoneId { get; set; } = "UTC";
+}
+
+public class ClinicClock(IOptions<ClinicTimeZoneOptions> options) : IClinicClock, ISingletonDependency
+{
+    private readonly TimeZoneInfo _timeZone = TimeZoneInfo.FindSystemTimeZoneById(options.Value.TimeZoneId);
+
+    public DateTime ToClinicTime(DateTime instant) =>
+        TimeZoneInfo.ConvertTimeFromUtc(DateTime.SpecifyKind(instant, DateTimeKind.Utc), _timeZone);
+
+    public DateTime ToUtc(DateTime clinicTime) =>
+        TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(clinicTime, DateTimeKind.Unspecified), _timeZone);
+}
