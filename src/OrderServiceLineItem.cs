@@ -17,6 +17,10 @@ public class OrderServiceLineItem
     public Money TotalSalesAmount => PatientAmount + InsuranceAmount;
     public Money NetTotal => TotalSalesAmount - Discount.Value;
 
+    private OrderServiceLineItem()
+    {
+    }
+
     public OrderServiceLineItem(Guid orderId, Guid serviceId, int quantity, ServicePrice unitServicePrice)
     {
         OrderId = orderId;

@@ -10,6 +10,10 @@ public class ServicePrice
     public Money InsuranceAmount { get; private set; }
     public Money DiscountAmount { get; private set; }
 
+    private ServicePrice()
+    {
+    }
+
     private ServicePrice(Money patientAmount, Money insuranceAmount, Money discountAmount)
     {
         PatientAmount = patientAmount;
