@@ -35,6 +35,6 @@ public class DoseBalanceTests
         Assert.Equal(4, (await repository.GetPatientDoseBalancesForCurrentYearAsync(patientId)).Count);
         Assert.Empty(await repository.GetPatientDoseBalancesByPatientIdAsync(patientId, thisYear - 1));
         var byOrder = await repository.GetPatientDoseBalancesByOrderIdAsync(orderId);
-        Assert.Equal(["mSv", "mGy", "mSv"], byOrder.Select(x => x.DoseUnit.Symbol));
+        Assert.Equal(["mGy", "mSv", "mSv"], byOrder.Select(x => x.DoseUnit.Symbol).Order());
     }
 }

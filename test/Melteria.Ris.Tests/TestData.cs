@@ -1,0 +1,58 @@
+using Melteria.Ris.Args.Order;
+using Melteria.Ris.Enums;
+using Melteria.Ris.Order;
+using Melteria.Ris.Reservation;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Melteria.Ris.Tests;
+
+/// <summary>
+/// Orders as the application builds them, stored through the order manager.
+/// </summary>
+public static class TestData
+{
+    public static OrderServiceValueObjectArgs Service(Guid orderId, Guid? reservationId = null) => new()
+    {
+        OrderId = orderId, OrderServiceId = Guid.NewGuid(), ServiceId = Guid.NewGuid(), ServiceName = "CT Brain",
+        BranchId = Guid.NewGuid(), BranchName = "Heliopolis", RoomId = Guid.NewGuid(), RoomName = "CT 1",
+        ModalityId = Guid.NewGuid(), ModalityName = "CT", ReservationId = reservationId, ShowOnWorklist = true
+    };
+
+    public static OrderEntity NewOrder(Guid? patientId = null, DateTime? orderDate = null, Guid? reservationId = null, Guid? id = null)
+    {
+        id ??= Guid.NewGuid();
+        var order = OrderEntity.Create(new CreateOrderArgs
+        {
+            Id = id.Value,
+            Patient = new OrderValueObjectArgs { Id = patientId ?? Guid.NewGuid(), Name = "Mona Adel", Code = "P-100" },
+            ReferringPhysician = new OrderValueObjectArgs { Id = Guid.NewGuid(), Name = "Dr. Hany" },
+            OrderDate = orderDate ?? DateTime.UtcNow,
+            Priority = Priority.Routine
+        });
+        order.Code = "O-" + id.ToString()![..8];
+        order.Services.Add(OrderServiceValueObject.Create(Service(id.Value, reservationId)));
+        return order;
+    }
+
+    public static async Task<OrderEntity> CreateOrderAsync(this RisTestApplication app, OrderEntity? order = null) =>
+        (await app.UnitOfWorkAsync(services => services.GetRequiredService<IOrderManager>().CreateAsync(order ?? NewOrder()))).Value;
+
+    public static OrderServiceLineItem Line(Guid orderId, decimal patient, decimal insurance = 0, int quantity = 1, decimal? percentage = null)
+    {
+        var price = ServicePrice.Create(new Money(patient, Currency.Egp), new Money(insurance, Currency.Egp));
+        return new OrderServiceLineItem(orderId, Guid.NewGuid(), quantity, percentage is null ? price : price.AddPercentageDiscount(percentage.Value, "loyalty"));
+    }
+
+    public static ReservationServiceEntity ReservationService(Guid reservationId, Guid? roomId = null, Guid? serviceId = null, Guid? performerId = null) =>
+        new(Guid.NewGuid(), reservationId, roomId ?? Guid.NewGuid(), "CT 1", Guid.NewGuid(), "Nile Insurance", Guid.NewGuid(), "Gold",
+            Guid.NewGuid(), serviceId ?? Guid.NewGuid(), "CT Brain", 300, 700, 1000, performerId != null, 30, true, 100, null, null, null,
+            "Fasting", performerId, performerId == null ? null : "Dr. Omar");
+
+    public static ReservationEntity NewReservation(DateTime? date = null, Guid? branchId = null, Guid? patientId = null, params Func<Guid, ReservationServiceEntity>[] services)
+    {
+        var id = Guid.NewGuid();
+        return ReservationEntity.Create(id, "R-" + id.ToString()[..8], ReservationPatientValueObject.Create(patientId ?? Guid.NewGuid(), "Mona Adel", "P-100", false),
+            ReservationBranchValueObject.Create(branchId ?? Guid.NewGuid(), "Heliopolis"), ReservationReferringPhysicianValueObject.Create(Guid.NewGuid(), "Dr. Hany"),
+            date ?? DateTime.UtcNow, services.Select(service => service(id)).DefaultIfEmpty(ReservationService(id)).ToList());
+    }
+}
