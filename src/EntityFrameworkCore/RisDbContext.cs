@@ -38,7 +38,7 @@ public class RisDbContext(DbContextOptions<RisDbContext> options) : AbpDbContext
             Table(b, "Orders");
             b.OwnsOne(x => x.Patient);
             b.OwnsOne(x => x.ReferringPhysician);
-            b.OwnsOne(x => x.CancellationReason);
+            b.ComplexProperty(x => x.CancellationReason);
             OwnsMany(b, x => x.Services, "OrderServiceSnapshots", "OrderId");
             OwnsMany(b, x => x.AttachedFiles, "OrderAttachedFiles", "OrderId");
             OwnsMany(b, x => x.MedicalAttachedFiles, "OrderMedicalAttachedFiles", "OrderId");
@@ -80,7 +80,7 @@ public class RisDbContext(DbContextOptions<RisDbContext> options) : AbpDbContext
             b.OwnsOne(x => x.Order);
             b.OwnsOne(x => x.Patient);
             b.OwnsOne(x => x.PerformingPhysician);
-            b.OwnsOne(x => x.CancellationReason);
+            b.ComplexProperty(x => x.CancellationReason);
             b.OwnsMany(x => x.WorklistItems, w =>
             {
                 w.ToTable(RisDbProperties.DbTablePrefix + "OrderServiceWorklistItems", RisDbProperties.DbSchema);
@@ -96,7 +96,7 @@ public class RisDbContext(DbContextOptions<RisDbContext> options) : AbpDbContext
             b.OwnsOne(x => x.Patient);
             b.OwnsOne(x => x.Branch);
             b.OwnsOne(x => x.ReferringPhysician);
-            b.OwnsOne(x => x.CancellationReason);
+            b.ComplexProperty(x => x.CancellationReason);
             OwnsMany(b, x => x.ProviderDocuments, "ReservationProviderDocuments", "ReservationId");
             b.HasMany(x => x.ResrvationServices).WithOne(x => x.Reservation).HasForeignKey(x => x.ReservationId);
             b.Navigation(x => x.ResrvationServices).AutoInclude();
@@ -127,7 +127,7 @@ public class RisDbContext(DbContextOptions<RisDbContext> options) : AbpDbContext
 
     private static void RequireMoney(IMutableTypeBase type)
     {
-        foreach (var complexProperty in type.GetComplexProperties())
+        foreach (var complexProperty in type.GetComplexProperties().Where(p => p.ClrType == typeof(Money) || p.ClrType == typeof(ServicePrice)))
         {
             complexProperty.IsNullable = false;
             RequireMoney(complexProperty.ComplexType);

@@ -122,8 +122,7 @@ namespace Melteria.Ris.OrderService
             // order's services in the given rooms, and the insurance and patient amounts are
             // summed per order. For example, an order with line items A (insurance 100, patient
             // 20) and B (insurance 50, patient 10), where only A's service is in a listed room,
-            // contributes (100, 20). DefaultIfEmpty adds a single zero row when no order matches,
-            // so the result is then (0, 0).
+            // contributes (100, 20). When no order matches, the result is (0, 0).
             var orderMoneyQuery = (await LazyServiceProvider.LazyGetRequiredService<IOrderManager>().GetQueryableAsync()).Value
                 .Where(x => ordersIds.Contains(x.Id))
                 .Select(order => new
@@ -134,8 +133,7 @@ namespace Melteria.Ris.OrderService
                     PatientTotal = order.OrderMoney.OrderServiceLineItems
                                            .Where(li => order.Services.Where(s => roomIds.Contains(s.RoomId)).Select(s => s.ServiceId).Contains(li.ServiceId))
                                            .Sum(li => li.PatientAmount.Amount)
-                })
-                .DefaultIfEmpty(new { InsuranceTotal = 0m, PatientTotal = 0m });
+                });
 
 
 

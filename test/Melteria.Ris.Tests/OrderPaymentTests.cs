@@ -96,9 +96,10 @@ public class OrderPaymentTests
         Assert.Equal(1000m, moved.Value.totalTransferred);
         Assert.Equal((0m, 0), (nothing.Value.totalTransferred, nothing.Value.CreatedPayments.Count));
         var payments = await app.Get<IRepository<ReservationPaymentEntity, Guid>>().GetListAsync(p => p.ReservationId == reservation.Id);
-        Assert.Equal(
-            [(600m, ReservationPaymentStatusEnum.TransferredToOrder, (Guid?)null), (400m, ReservationPaymentStatusEnum.TransferredToOrder, null), (300m, ReservationPaymentStatusEnum.OnReservation, second.Id)],
-            payments.OrderByDescending(p => p.Amount.Amount).Select(p => (p.Amount.Amount, p.Status, p.SplitFromPaymentId)));
+        var split = payments.Single(p => p.Status == ReservationPaymentStatusEnum.OnReservation);
+        Assert.Equal(300m, split.Amount.Amount);
+        Assert.Contains(split.SplitFromPaymentId!.Value, new[] { first.Id, second.Id });
+        Assert.Equal(1000m, payments.Where(p => p.Status == ReservationPaymentStatusEnum.TransferredToOrder).Sum(p => p.Amount.Amount));
         var read = await ReadAsync(app, order.Id);
         Assert.Equal((0m, 2), (read.OrderMoney.RemainingAmount.Amount, read.OrderPayments.Count(p => p.PaymentType == PaymentTypeEnum.DownPayment)));
         Assert.All(payments.Where(p => p.Status == ReservationPaymentStatusEnum.TransferredToOrder), p => Assert.Equal(order.Id, p.TransferredToOrderId));

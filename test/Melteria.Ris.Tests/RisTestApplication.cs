@@ -26,7 +26,8 @@ public sealed class RisTestApplication : IAsyncDisposable
 
     public static string NewConnectionString() => $"Data Source={Path.Combine(Folder, Guid.NewGuid() + ".db")}";
 
-    public static async Task<RisTestApplication> StartAsync(Dictionary<string, string?>? settings = null, bool migrate = true)
+    public static async Task<RisTestApplication> StartAsync(Dictionary<string, string?>? settings = null, bool migrate = true,
+        Action<IServiceCollection>? configureServices = null)
     {
         Directory.CreateDirectory(Folder);
         var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
@@ -34,7 +35,11 @@ public sealed class RisTestApplication : IAsyncDisposable
             ["ConnectionStrings:Ris"] = NewConnectionString(),
             ["Abp:Telemetry:IsEnabled"] = "false"
         }).AddInMemoryCollection(settings ?? []).Build();
-        var application = await AbpApplicationFactory.CreateAsync<RisEntityFrameworkCoreModule>(options => options.Services.ReplaceConfiguration(configuration));
+        var application = await AbpApplicationFactory.CreateAsync<RisEntityFrameworkCoreModule>(options =>
+        {
+            options.Services.ReplaceConfiguration(configuration);
+            configureServices?.Invoke(options.Services);
+        });
         await application.InitializeAsync();
         var app = new RisTestApplication(application);
         if (migrate)

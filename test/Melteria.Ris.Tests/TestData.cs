@@ -1,6 +1,8 @@
 using Melteria.Ris.Args.Order;
 using Melteria.Ris.Enums;
+using Melteria.Ris.Args;
 using Melteria.Ris.Order;
+using Melteria.Ris.OrderService;
 using Melteria.Ris.Reservation;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -18,13 +20,13 @@ public static class TestData
         ModalityId = Guid.NewGuid(), ModalityName = "CT", ReservationId = reservationId, ShowOnWorklist = true
     };
 
-    public static OrderEntity NewOrder(Guid? patientId = null, DateTime? orderDate = null, Guid? reservationId = null, Guid? id = null)
+    public static OrderEntity NewOrder(Guid? patientId = null, DateTime? orderDate = null, Guid? reservationId = null, Guid? id = null, string patientCode = "P-100")
     {
         id ??= Guid.NewGuid();
         var order = OrderEntity.Create(new CreateOrderArgs
         {
             Id = id.Value,
-            Patient = new OrderValueObjectArgs { Id = patientId ?? Guid.NewGuid(), Name = "Mona Adel", Code = "P-100" },
+            Patient = new OrderValueObjectArgs { Id = patientId ?? Guid.NewGuid(), Name = "Mona Adel", Code = patientCode },
             ReferringPhysician = new OrderValueObjectArgs { Id = Guid.NewGuid(), Name = "Dr. Hany" },
             OrderDate = orderDate ?? DateTime.UtcNow,
             Priority = Priority.Routine
@@ -37,10 +39,10 @@ public static class TestData
     public static async Task<OrderEntity> CreateOrderAsync(this RisTestApplication app, OrderEntity? order = null) =>
         (await app.UnitOfWorkAsync(services => services.GetRequiredService<IOrderManager>().CreateAsync(order ?? NewOrder()))).Value;
 
-    public static OrderServiceLineItem Line(Guid orderId, decimal patient, decimal insurance = 0, int quantity = 1, decimal? percentage = null)
+    public static OrderServiceLineItem Line(Guid orderId, decimal patient, decimal insurance = 0, int quantity = 1, decimal? percentage = null, Guid? serviceId = null)
     {
         var price = ServicePrice.Create(new Money(patient, Currency.Egp), new Money(insurance, Currency.Egp));
-        return new OrderServiceLineItem(orderId, Guid.NewGuid(), quantity, percentage is null ? price : price.AddPercentageDiscount(percentage.Value, "loyalty"));
+        return new OrderServiceLineItem(orderId, serviceId ?? Guid.NewGuid(), quantity, percentage is null ? price : price.AddPercentageDiscount(percentage.Value, "loyalty"));
     }
 
     public static ReservationServiceEntity ReservationService(Guid reservationId, Guid? roomId = null, Guid? serviceId = null, Guid? performerId = null) =>
@@ -54,5 +56,19 @@ public static class TestData
         return ReservationEntity.Create(id, "R-" + id.ToString()[..8], ReservationPatientValueObject.Create(patientId ?? Guid.NewGuid(), "Mona Adel", "P-100", false),
             ReservationBranchValueObject.Create(branchId ?? Guid.NewGuid(), "Heliopolis"), ReservationReferringPhysicianValueObject.Create(Guid.NewGuid(), "Dr. Hany"),
             date ?? DateTime.UtcNow, services.Select(service => service(id)).DefaultIfEmpty(ReservationService(id)).ToList());
+    }
+
+    public static OrderServiceEntity NewOrderService(OrderEntity order, Action<CreateOrderServiceArgs>? change = null)
+    {
+        var service = order.Services[0];
+        var args = new CreateOrderServiceArgs
+        {
+            Id = service.OrderServiceId, OrderId = order.Id, OrderCode = order.Code, ServiceId = service.ServiceId, ServiceName = "CT Brain",
+            BranchId = service.BranchId, BranchName = "Heliopolis", RoomId = service.RoomId, RoomName = "CT 1",
+            ModalityId = service.ModalityId, ModalityName = "CT", ModalityAeTitle = "CT1", PatientId = order.Patient.Id,
+            PatientName = order.Patient.Name, PatientCode = order.Patient.Code, ProviderName = "Nile Insurance", Quantity = 1, ShowOnWorklist = true
+        };
+        change?.Invoke(args);
+        return OrderServiceEntity.Create(args);
     }
 }
