@@ -50,7 +50,10 @@ public sealed class RisTestApplication : IAsyncDisposable
         return app;
     }
 
-    public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
+    /// <summary>
+    /// Resolves from a scope of its own, so that reads see what earlier units of work saved.
+    /// </summary>
+    public T Get<T>() where T : notnull => Services.CreateScope().ServiceProvider.GetRequiredService<T>();
 
     public void SignIn(Guid? userId, string? name = "user")
     {
