@@ -23,21 +23,6 @@ public class OrderServiceTests
         EventRecorder<OrderServiceStatusUpdatedLocalEto>.Register(services);
     });
 
-    private static async Task<OrderServiceEntity> CreateServiceAsync(RisTestApplication app, Action<CreateOrderServiceArgs>? change = null)
-    {
-        var order = await app.CreateOrderAsync();
-        var entity = TestData.NewOrderService(order, change);
-        await InUnitOfWork(app, manager => manager.CreateAsync(entity));
-        return entity;
-    }
-
-    private static async Task<OrderServiceWorklistValueObject> AddWorklistItemAsync(RisTestApplication app, Guid orderServiceId, int suffix = 0)
-    {
-        var item = OrderServiceWorklistValueObject.Create(LateralityEnum.Right, "P-100", suffix);
-        await InUnitOfWork(app, async manager => { await manager.AddWorklistItemAsync((await manager.GetAsync(orderServiceId)).Value, item, true); return true; });
-        return item;
-    }
-
     [Fact]
     public async Task Order_services_are_created_read_updated_replaced_and_deleted_and_need_a_required_performer()
     {
@@ -76,10 +61,10 @@ public class OrderServiceTests
     {
         await using var app = await RisTestApplication.StartAsync();
         var roomId = Guid.NewGuid();
-        var wanted = await CreateServiceAsync(app, a => { a.Stat = true; a.RoomId = roomId; a.ProviderName = "Ahmed Clinic"; });
-        var cancelled = await CreateServiceAsync(app, a => { a.RoomId = roomId; a.OrderServiceStatus = OrderServiceStatusEnum.Cancelled; });
-        await CreateServiceAsync(app);
-        var item = await AddWorklistItemAsync(app, wanted.Id);
+        var wanted = await app.CreateOrderServiceAsync(a => { a.Stat = true; a.RoomId = roomId; a.ProviderName = "Ahmed Clinic"; });
+        var cancelled = await app.CreateOrderServiceAsync(a => { a.RoomId = roomId; a.OrderServiceStatus = OrderServiceStatusEnum.Cancelled; });
+        await app.CreateOrderServiceAsync();
+        var item = await app.AddWorklistItemAsync(wanted.Id);
         var manager = app.Get<IOrderServiceManager>();
 
         async Task<List<Guid>> Search(OrderServiceCreateFilteredQueryArgs args) => (await manager.CreateFilteredQuery(args)).Value.Select(x => x.Id).ToList();
@@ -97,11 +82,11 @@ public class OrderServiceTests
     public async Task Cancelling_order_services_deletes_them_and_their_worklist_items_and_announces_each()
     {
         await using var app = await StartWithEventsAsync();
-        var one = await CreateServiceAsync(app);
-        var many = new[] { await CreateServiceAsync(app), await CreateServiceAsync(app) };
-        await AddWorklistItemAsync(app, one.Id);
-        await AddWorklistItemAsync(app, one.Id, 7);
-        await AddWorklistItemAsync(app, many[1].Id);
+        var one = await app.CreateOrderServiceAsync();
+        var many = new[] { await app.CreateOrderServiceAsync(), await app.CreateOrderServiceAsync() };
+        await app.AddWorklistItemAsync(one.Id);
+        await app.AddWorklistItemAsync(one.Id, 7);
+        await app.AddWorklistItemAsync(many[1].Id);
         var reason = OrderServiceCancellationReasonValueObject.Create(Guid.NewGuid(), "Wrong service", "");
 
         await InUnitOfWork(app, async manager => await manager.CancelAsync((await manager.GetAsync(one.Id)).Value, reason));
@@ -122,7 +107,7 @@ public class OrderServiceTests
     public async Task A_procedure_starts_and_ends_once_and_resets()
     {
         await using var app = await StartWithEventsAsync();
-        var service = await CreateServiceAsync(app);
+        var service = await app.CreateOrderServiceAsync();
         var manager = app.Get<IOrderServiceManager>();
 
         Assert.True((await manager.UpdateOrderServiceStartProcedureAsync(service.Id)).Value);

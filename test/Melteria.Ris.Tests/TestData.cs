@@ -71,4 +71,22 @@ public static class TestData
         change?.Invoke(args);
         return OrderServiceEntity.Create(args);
     }
+
+    public static async Task<OrderServiceEntity> CreateOrderServiceAsync(this RisTestApplication app, Action<CreateOrderServiceArgs>? change = null, string patientCode = "P-100")
+    {
+        var service = NewOrderService(await app.CreateOrderAsync(NewOrder(patientCode: patientCode)), change);
+        await app.UnitOfWorkAsync(services => services.GetRequiredService<IOrderServiceManager>().CreateAsync(service));
+        return service;
+    }
+
+    public static async Task<OrderServiceWorklistValueObject> AddWorklistItemAsync(this RisTestApplication app, Guid orderServiceId, int suffix = 0)
+    {
+        var item = OrderServiceWorklistValueObject.Create(LateralityEnum.Left, "P-100", suffix);
+        await app.UnitOfWorkAsync(async services =>
+        {
+            var manager = services.GetRequiredService<IOrderServiceManager>();
+            await manager.AddWorklistItemAsync((await manager.GetAsync(orderServiceId)).Value, item, true);
+        });
+        return item;
+    }
 }

@@ -17,27 +17,8 @@ public class WorklistTests
             EventRecorder<OrderServiceWorklistRemovedLocalEto>.Register(services);
             EventRecorder<OrderServiceStatusUpdatedLocalEto>.Register(services);
         });
-        var service = await CreateServiceAsync(app, branchId);
+        var service = await app.CreateOrderServiceAsync(a => a.BranchId = branchId ?? a.BranchId);
         return (app, service);
-    }
-
-    private static async Task<OrderServiceEntity> CreateServiceAsync(RisTestApplication app, Guid? branchId = null, string patientCode = "P-100")
-    {
-        var order = await app.CreateOrderAsync(TestData.NewOrder(patientCode: patientCode));
-        var service = TestData.NewOrderService(order, a => a.BranchId = branchId ?? a.BranchId);
-        await app.UnitOfWorkAsync(services => services.GetRequiredService<IOrderServiceManager>().CreateAsync(service));
-        return service;
-    }
-
-    private static async Task<OrderServiceWorklistValueObject> AddAsync(RisTestApplication app, Guid orderServiceId, int suffix = 0)
-    {
-        var item = OrderServiceWorklistValueObject.Create(LateralityEnum.Left, "P-100", suffix);
-        await app.UnitOfWorkAsync(async services =>
-        {
-            var manager = services.GetRequiredService<IOrderServiceManager>();
-            await manager.AddWorklistItemAsync((await manager.GetAsync(orderServiceId)).Value, item, true);
-        });
-        return item;
     }
 
     [Fact]
@@ -61,8 +42,8 @@ public class WorklistTests
     {
         var (app, service) = await StartWithServiceAsync();
         await using var _ = app;
-        var kept = await AddAsync(app, service.Id);
-        var removed = await AddAsync(app, service.Id, 3);
+        var kept = await app.AddWorklistItemAsync(service.Id);
+        var removed = await app.AddWorklistItemAsync(service.Id, 3);
 
         await app.UnitOfWorkAsync(async services =>
         {
@@ -86,10 +67,10 @@ public class WorklistTests
         var branchId = Guid.NewGuid();
         var (app, first) = await StartWithServiceAsync(branchId);
         await using var _ = app;
-        var second = await CreateServiceAsync(app, patientCode: "P-200");
-        var bare = await CreateServiceAsync(app, branchId);
-        var firstItem = await AddAsync(app, first.Id);
-        var secondItem = await AddAsync(app, second.Id);
+        var second = await app.CreateOrderServiceAsync(patientCode: "P-200");
+        var bare = await app.CreateOrderServiceAsync(a => a.BranchId = branchId);
+        var firstItem = await app.AddWorklistItemAsync(first.Id);
+        var secondItem = await app.AddWorklistItemAsync(second.Id);
         var manager = app.Get<IOrderServiceManager>();
 
         async Task<List<Guid>> Search(WorkListFilteredQueryArgs args) =>
@@ -110,7 +91,7 @@ public class WorklistTests
     {
         var (app, service) = await StartWithServiceAsync();
         await using var _ = app;
-        var item = await AddAsync(app, service.Id);
+        var item = await app.AddWorklistItemAsync(service.Id);
         DeliverWorkListArgs Delivery(string? comment) => new()
         {
             OrderServiceId = service.Id, StudyUid = item.StudyUid.Value, AccessionNumber = item.AccessionNumber,
@@ -131,8 +112,8 @@ public class WorklistTests
     {
         var (app, service) = await StartWithServiceAsync();
         await using var _ = app;
-        var first = await AddAsync(app, service.Id);
-        var second = await AddAsync(app, service.Id, 5);
+        var first = await app.AddWorklistItemAsync(service.Id);
+        var second = await app.AddWorklistItemAsync(service.Id, 5);
         var userId = Guid.NewGuid();
 
         Task<FluentResults.Result<bool>> Move(OrderServiceWorklistValueObject item, StudyStatus status) => app.UnitOfWorkAsync(services =>
