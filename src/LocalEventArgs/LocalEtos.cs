@@ -65,7 +65,7 @@ public abstract class OrderServiceWorklistLocalEto : RisLocalEto
 
 public class OrderServiceWorklistCancelledLocalEto : OrderServiceWorklistLocalEto;
 
-public class OrderServiceWorklistAddedLocalEto : OrderServiceWorklistLocalEto
+public abstract class OrderServiceWorklistItemLocalEto : OrderServiceWorklistLocalEto
 {
     public Guid OrderId { get; set; }
     public LateralityEnum Laterality { get; set; }
@@ -77,7 +77,9 @@ public class OrderServiceWorklistAddedLocalEto : OrderServiceWorklistLocalEto
     public string Comment { get; set; }
 }
 
-public class OrderServiceWorklistRemovedLocalEto : OrderServiceWorklistAddedLocalEto;
+public class OrderServiceWorklistAddedLocalEto : OrderServiceWorklistItemLocalEto;
+
+public class OrderServiceWorklistRemovedLocalEto : OrderServiceWorklistItemLocalEto;
 
 public abstract class ReservationLocalEto : RisLocalEto
 {

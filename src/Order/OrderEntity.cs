@@ -124,7 +124,7 @@ public class OrderEntity : FullAuditedAggregateRoot<Guid>, IMultiTenant, IHasCod
     }
     internal void AddServices(List<OrderServiceValueObject> services)
     {
-        Services.AddRange(services);
+        Services.AddRange(services ?? []);
     }
     
     /// <summary>

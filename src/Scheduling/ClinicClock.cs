@@ -21,6 +21,20 @@ public class ClinicClock(IOptions<ClinicTimeZoneOptions> options) : IClinicClock
     public DateTime ToClinicTime(DateTime instant) =>
         TimeZoneInfo.ConvertTimeFromUtc(DateTime.SpecifyKind(instant, DateTimeKind.Utc), _timeZone);
 
-    public DateTime ToUtc(DateTime clinicTime) =>
-        TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(clinicTime, DateTimeKind.Unspecified), _timeZone);
+    public DateTime ToUtc(DateTime clinicTime)
+    {
+        var time = DateTime.SpecifyKind(clinicTime, DateTimeKind.Unspecified);
+        // A clinic time that the clock skips, as when summer time starts at midnight, stands for the
+        // first instant after the gap: its minute is moved forward to the first one the clock shows.
+        if (_timeZone.IsInvalidTime(time))
+        {
+            time = time.AddTicks(-(time.Ticks % TimeSpan.TicksPerMinute));
+            while (_timeZone.IsInvalidTime(time))
+            {
+                time = time.AddMinutes(1);
+            }
+        }
+
+        return TimeZoneInfo.ConvertTimeToUtc(time, _timeZone);
+    }
 }

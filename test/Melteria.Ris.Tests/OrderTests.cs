@@ -94,7 +94,9 @@ public class OrderTests
         {
             var entity = (await manager.GetAsync(order.Id)).Value;
             manager.UpdateOrderStatus(entity, OrderStatusEnum.Ris_InProgress);
-            await manager.UpdateServiceDataAsync(entity, new UpdateOrderServiceDataArgs { AddedServices = [added], UrgentRequest = true });
+            await manager.UpdateServiceDataAsync(entity, new UpdateOrderServiceDataArgs { UrgentRequest = true });
+            await manager.UpdateServiceDataAsync(entity, new UpdateOrderServiceDataArgs { AddedServices = [added] });
+            await manager.AddServicesAsync(entity, null);
             await manager.UpdateVisitInfoAsync(entity, new UpdateOrderVisitInfoArgs { Priority = Priority.Urgent, ReferringPhysician = new() { Id = Guid.NewGuid(), Name = "Dr. Salma" } });
             await manager.UpdateVisitAttachmentsAsync(entity, [file]);
             await manager.UpdateVisitMedicalAttachmentsAsync(entity, [file, new OrderValueObjectArgs { Id = Guid.NewGuid(), Name = "mri.dcm" }]);

@@ -135,5 +135,12 @@ public class ReservationTests
         Assert.Equal(new Dictionary<int, int> { [9] = 1, [0] = 1 }, (await manager.GetServiceHourCountsAsync(roomId, serviceId, noon, alsoMorning.Id)).Value);
         Assert.Equal(2, (await manager.GetPerformerDayCountAsync(roomId, performerId, noon)).Value);
         Assert.Equal(1, (await manager.GetPerformerDayCountAsync(roomId, performerId, noon, morning.Id)).Value);
+
+        // Summer time starts at the clinic's midnight on 2026-04-24: its day begins at 01:00.
+        var clockChange = At(new DateTime(2026, 4, 24, 6, 30, 0, DateTimeKind.Utc));
+        var dayBefore = At(new DateTime(2026, 4, 23, 21, 30, 0, DateTimeKind.Utc), performerId);
+        await InUnitOfWork(app, m => m.CreateManyAsync([clockChange, dayBefore]));
+        Assert.Equal(new Dictionary<int, int> { [9] = 1 }, (await manager.GetRoomHourCountsAsync(roomId, clockChange.ReservationDate)).Value);
+        Assert.Equal(1, (await manager.GetPerformerDayCountAsync(roomId, performerId, dayBefore.ReservationDate)).Value);
     }
 }

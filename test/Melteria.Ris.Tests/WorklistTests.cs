@@ -58,7 +58,10 @@ public class WorklistTests
             (read.AccessionNumber, read.OrderCode, read.PatientCode, read.RoomName, read.Status, read.Laterality));
         Assert.True((await manager.GetWorkListAsync(service.Id, removed.StudyUid.Value, removed.AccessionNumber)).IsFailed);
         Assert.Equal([kept.AccessionNumber, removed.AccessionNumber], app.Get<EventRecorder<OrderServiceWorklistAddedLocalEto>>().Select(e => e.AccessionNumber));
-        Assert.Equal((removed.StudyUid, service.Order.OrderId), app.Get<EventRecorder<OrderServiceWorklistRemovedLocalEto>>().Select(e => (e.StudyUid, e.OrderId)).Single());
+        var removal = app.Get<EventRecorder<OrderServiceWorklistRemovedLocalEto>>().Single();
+        Assert.Equal((removed.StudyUid, service.Order.OrderId), (removal.StudyUid, removal.OrderId));
+        // ABP's bus hands an event to the handlers of its base types too: a removal is no addition.
+        Assert.IsNotAssignableFrom<OrderServiceWorklistAddedLocalEto>(removal);
     }
 
     [Fact]
