@@ -124,6 +124,8 @@ public class RisDbContext(DbContextOptions<RisDbContext> options) : AbpDbContext
                 id.ValueGenerated = ValueGenerated.Never;
             }
         }
+
+        base.OnModelCreating(builder);
     }
 
     private static void RequireMoney(IMutableTypeBase type)

@@ -36,7 +36,7 @@ namespace Volo.Abp.Domain.Entities
     }
 
     public class EntityNotFoundException(Type entityType, object? id)
-        : AbpException($"There is no such an entity. Entity type: {entityType.FullName}, id: {id}");
+        : AbpException(id == null ? $"No {entityType.Name} was found." : $"{entityType.Name} {id} was not found.");
 }
 
 namespace Volo.Abp.Domain.Entities.Auditing

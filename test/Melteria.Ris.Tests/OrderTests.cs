@@ -4,6 +4,7 @@ using Melteria.Ris.Enums;
 using Melteria.Ris.Order;
 using Microsoft.Extensions.DependencyInjection;
 using Volo.Abp.Domain.Repositories;
+using Volo.Abp.MultiTenancy;
 using Xunit;
 
 namespace Melteria.Ris.Tests;
@@ -141,6 +142,28 @@ public class OrderTests
         Assert.Equal(OrderStatusEnum.Ris_Cancelled, app.Get<IOrderManager>().UpdateOrderStatus(read, OrderStatusEnum.Ris_Cancelled).Value.Status);
         Assert.Equal($"Order {unknown} does not exist.", missing.Errors.Single().Message);
         Assert.False(await app.Get<IOrderRepository>().AnyAsync(x => x.Id == deleted.Id));
+    }
+
+    [Fact]
+    public async Task Tenants_sharing_a_database_each_find_only_their_own_orders()
+    {
+        await using var app = await RisTestApplication.StartAsync();
+        Guid heliopolis = Guid.NewGuid(), maadi = Guid.NewGuid();
+        async Task<Guid> CreateAs(Guid tenantId)
+        {
+            using var tenant = app.Get<ICurrentTenant>().Change(tenantId);
+            return (await app.CreateOrderAsync()).Id;
+        }
+        async Task<List<Guid>> OrdersOf(Guid tenantId)
+        {
+            using var tenant = app.Get<ICurrentTenant>().Change(tenantId);
+            return (await app.Get<IOrderManager>().GetQueryableAsync()).Value.Select(x => x.Id).ToList();
+        }
+
+        var (heliopolisOrder, maadiOrder) = (await CreateAs(heliopolis), await CreateAs(maadi));
+
+        Assert.Equal([heliopolisOrder], await OrdersOf(heliopolis));
+        Assert.Equal([maadiOrder], await OrdersOf(maadi));
     }
 
     [Fact]

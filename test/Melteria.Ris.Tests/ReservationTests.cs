@@ -1,7 +1,9 @@
 using Melteria.Ris.Args.Order;
 using Melteria.Ris.Args.Reservation;
+using Melteria.Ris.EntityFrameworkCore;
 using Melteria.Ris.Enums;
 using Melteria.Ris.Reservation;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Volo.Abp.Domain.Repositories;
 using Xunit;
@@ -64,6 +66,8 @@ public class ReservationTests
         await using var app = await RisTestApplication.StartAsync();
         var (moved, cancelled, deleted) = (TestData.NewReservation(), TestData.NewReservation(), TestData.NewReservation());
         await InUnitOfWork(app, manager => manager.CreateManyAsync([moved, cancelled, deleted]));
+        var deposit = ReservationPaymentEntity.Create(Guid.NewGuid(), deleted.Id, new Money(150, Currency.Egp), PaymentMethodEnum.Cash, null);
+        await app.UnitOfWorkAsync(services => services.GetRequiredService<IRepository<ReservationPaymentEntity, Guid>>().InsertAsync(deposit));
         var newDate = DateTime.UtcNow.Date.AddDays(3).AddHours(9);
         var unknown = Guid.NewGuid();
 
@@ -82,6 +86,8 @@ public class ReservationTests
         Assert.Equal("The reservation cannot be rescheduled.", refused.Errors.Single().Message);
         Assert.Equal($"Reservation {unknown} does not exist.", missing.Errors.Single().Message);
         Assert.False(await app.Get<IRepository<ReservationEntity, Guid>>().AnyAsync(x => x.Id == deleted.Id));
+        Assert.Equal(150, (await app.Get<IRepository<ReservationPaymentEntity, Guid>>().GetAsync(deposit.Id)).Amount.Amount);
+        Assert.True((await app.Get<RisDbContext>().Set<ReservationEntity>().IgnoreQueryFilters().SingleAsync(x => x.Id == deleted.Id)).IsDeleted);
     }
 
     [Fact]
