@@ -26,7 +26,7 @@ public class OrderMoneyEntity : OrderMoneyObject, ICreationAuditedObject, IModif
     private Type DiscountKind => ExtraDiscount.GetType();
     private decimal DiscountValue => (ExtraDiscount as PercentageDiscount)?.Percentage ?? ExtraDiscount.Value.Amount;
     private Money DiscountReferenceAmount => (ExtraDiscount as PercentageDiscount)?.ReferenceAmount;
-    private string DiscountComment => string.Empty;
+    private string DiscountComment => ExtraDiscount.Comment;
 
     public Ris.Order.OrderEntity OrderEntity { get; internal set; }
 

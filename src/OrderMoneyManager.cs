@@ -128,9 +128,10 @@ public class OrderMoneyManager : DomainService
         using (orderMoneyRepository.DisableTracking())
         {
             var OrderMoneyEntry = await orderMoneyRepository.GetAsync(x => x.OrderId == orderId);
-            // Single throws when the service has no line or more than one, so this never returns a
-            // failed Result.
-            return Result.Ok(OrderMoneyEntry.OrderServiceLineItems.Single(x => x.ServiceId == serviceId));
+            // A service with no line gives a failed Result; SingleOrDefault throws when it has more
+            // than one.
+            var lineItem = OrderMoneyEntry.OrderServiceLineItems.SingleOrDefault(x => x.ServiceId == serviceId);
+            return lineItem is null ? Result.Fail($"The order has no line item for service {serviceId}.") : Result.Ok(lineItem);
         }
     }
 

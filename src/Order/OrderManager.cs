@@ -489,8 +489,9 @@ namespace Melteria.Ris.Order
                         remainingToTransfer -= orderPayment.Amount.Amount;
                     }
 
-                    // Save order first with optimistic concurrency check
-                    await Repository.UpdateAsync(order, autoSave: true);
+                    // The order is saved together with the reservation payments below, so a
+                    // concurrency conflict saves neither
+                    await Repository.UpdateAsync(order);
 
                     // Now mark reservation payments as transferred
                     foreach (var (orderPayment, reservationPayment) in createdPayments)
@@ -524,6 +525,8 @@ namespace Melteria.Ris.Order
                 catch (DbUpdateConcurrencyException ex)
                 {
                     retryCount++;
+                    // Forget this attempt's unsaved changes, so the retry reads what is stored
+                    ex.Entries[0].Context.ChangeTracker.Clear();
                     Logger.LogWarning(
                         ex,
                         "Concurrency conflict transferring payments to order {OrderId}. Retry {RetryCount}/{MaxRetries}",

@@ -292,21 +292,21 @@ namespace Melteria.Ris.OrderService
             // Get the orders for the filtered services
             var ordersQuery = (await _orderRepository.GetQueryableAsync());
 
-            // Apply additional filter if a patient id or code is given
-            if (args.PatientId != null || args.PatientCode != null)
+            // Apply additional filter if a patient id, code or mobile-number list is given
+            if (args.PatientId != null || args.PatientCode != null || args.MobileNumberPatientIds != null)
             {
-                // Both PatientId and PatientCode must equal the patient's values. The
-                // mobile-number list narrows the result further when it is not empty.
-                if (args.MobileNumberPatientIds?.Any() == true)
+                // Each given PatientId and PatientCode must equal the patient's values. A given
+                // mobile-number list narrows the result further; an empty one matches no patient.
+                if (args.MobileNumberPatientIds != null)
                 {
-                    ordersQuery = ordersQuery.Where(o => o.Patient.Id == args.PatientId &&
-                                                    o.Patient.Code == args.PatientCode &&
+                    ordersQuery = ordersQuery.Where(o => (args.PatientId == null || o.Patient.Id == args.PatientId) &&
+                                                    (args.PatientCode == null || o.Patient.Code == args.PatientCode) &&
                                                     args.MobileNumberPatientIds.Contains(o.Patient.Id));
                 }
                 else
                 {
-                    ordersQuery = ordersQuery.Where(o => o.Patient.Id == args.PatientId &&
-                                                                o.Patient.Code == args.PatientCode);
+                    ordersQuery = ordersQuery.Where(o => (args.PatientId == null || o.Patient.Id == args.PatientId) &&
+                                                                (args.PatientCode == null || o.Patient.Code == args.PatientCode));
                 }
 
             }

@@ -45,6 +45,9 @@ public class OrderMoneyTests
 
         var money = await ReadAsync(app, order.Id);
         Assert.Equal((500m, 300m), (money.PaidAmount.Amount, money.RemainingAmount.Amount));
+        var unpriced = await app.CreateOrderAsync();
+        await app.UnitOfWorkAsync(services => services.GetRequiredService<OrderMoneyManager>().UpdateAsync(unpriced.Id, 150, null));
+        Assert.Equal(150m, (await ReadAsync(app, unpriced.Id)).PaidAmount.Amount);
     }
 
     [Fact]

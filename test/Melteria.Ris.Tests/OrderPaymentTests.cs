@@ -1,6 +1,8 @@
+using Melteria.Ris.EntityFrameworkCore;
 using Melteria.Ris.Enums;
 using Melteria.Ris.Order;
 using Melteria.Ris.Reservation;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Volo.Abp.Domain.Repositories;
 using Xunit;
@@ -103,5 +105,37 @@ public class OrderPaymentTests
         var read = await ReadAsync(app, order.Id);
         Assert.Equal((0m, 2), (read.OrderMoney.RemainingAmount.Amount, read.OrderPayments.Count(p => p.PaymentType == PaymentTypeEnum.DownPayment)));
         Assert.All(payments.Where(p => p.Status == ReservationPaymentStatusEnum.TransferredToOrder), p => Assert.Equal(order.Id, p.TransferredToOrderId));
+    }
+
+    [Fact]
+    public async Task A_transfer_that_meets_a_concurrent_change_is_retried_and_credits_the_order_once()
+    {
+        await using var app = await RisTestApplication.StartAsync();
+        var reservation = TestData.NewReservation();
+        var payment = ReservationPaymentEntity.Create(Guid.NewGuid(), reservation.Id, Egp(400), PaymentMethodEnum.Cash, null);
+        await app.UnitOfWorkAsync(async services =>
+        {
+            await services.GetRequiredService<IRepository<ReservationEntity, Guid>>().InsertAsync(reservation, autoSave: true);
+            await services.GetRequiredService<IRepository<ReservationPaymentEntity, Guid>>().InsertAsync(payment);
+        });
+        var order = await CreateOrderToPayAsync(app, 1000);
+
+        var moved = await app.UnitOfWorkAsync(services =>
+        {
+            // Another writer changes the payment once, after the transfer read it and before it saves.
+            var competing = true;
+            services.GetRequiredService<RisDbContext>().SavingChanges += (_, _) =>
+            {
+                if (!competing) return;
+                competing = false;
+                app.Get<RisDbContext>().Set<ReservationPaymentEntity>().Where(p => p.Id == payment.Id)
+                    .ExecuteUpdate(s => s.SetProperty(p => p.ConcurrencyStamp, "changed"));
+            };
+            return services.GetRequiredService<IOrderManager>().TransferReservationPaymentsToOrderAsync(order.Id, [reservation.Id]);
+        });
+
+        Assert.Equal(400m, moved.Value.totalTransferred);
+        var read = await ReadAsync(app, order.Id);
+        Assert.Equal((400m, 1), (read.OrderMoney.PaidAmount.Amount, read.OrderPayments.Count));
     }
 }

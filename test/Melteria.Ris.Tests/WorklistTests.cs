@@ -85,6 +85,9 @@ public class WorklistTests
         Assert.Equal([second.Id], await Search(new() { AccessionNumber = "none", StudyUids = [secondItem.StudyUid.Value] }));
         Assert.Equal([second.Id], await Search(new() { PatientCodes = ["P-200"] }));
         Assert.Equal([second.Id], await Search(new() { PatientId = second.Patient.Id, PatientCode = "P-200", DateTo = DateTime.UtcNow.Date.AddDays(-2) }));
+        Assert.Equal([second.Id], await Search(new() { PatientId = second.Patient.Id }));
+        Assert.Equal([second.Id], await Search(new() { MobileNumberPatientIds = [second.Patient.Id] }));
+        Assert.Empty(await Search(new() { MobileNumberPatientIds = [] }));
         var row = (await manager.CreateWorkListFilteredQueryAsync(new() { AccessionNumber = firstItem.AccessionNumber })).Value.Single();
         Assert.Equal((firstItem.StudyUid.Value, "Mona Adel", StudyStatus.Scheduled), (row.StudyUid, row.PatientName, row.StudyStatus));
     }
