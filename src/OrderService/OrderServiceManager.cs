@@ -55,8 +55,7 @@ namespace Melteria.Ris.OrderService
             if (entity != null)
             {
                 // A missing comment is returned as an empty string.
-                string orderServiceCooment = entity.ServiceComment != null ? entity.ServiceComment : string.Empty;
-                return Result.Ok(orderServiceCooment);
+                return Result.Ok(entity.ServiceComment ?? string.Empty);
             }
             return Result.Ok(string.Empty);
         }
@@ -231,10 +230,10 @@ namespace Melteria.Ris.OrderService
 
         public async Task<Result<IQueryable<OrderServiceEntity>>> CreateFilteredQuery(OrderServiceCreateFilteredQueryArgs args)
         {
-            var lambda = await OrderServiceRepository.GetQueryableAsync();
+            var queryable = await OrderServiceRepository.GetQueryableAsync();
             // A null or missing argument disables that condition. Each supplied argument narrows
             // the result further.
-            var filteredQuery = lambda
+            var filteredQuery = queryable
                             .Where(s => (!args.OrderId.HasValue || s.Order.OrderId == args.OrderId)
                                     && (args.ServiceList == null || args.ServiceList.Contains(s.ServiceId))
                                     && (args.ServiceName == null || s.ServiceName.Contains(args.ServiceName))
@@ -278,13 +277,13 @@ namespace Melteria.Ris.OrderService
 
             // A missing DateFrom means no lower bound.
             var dateFrom = DateTime.SpecifyKind(args.DateFrom ?? DateTime.MinValue, DateTimeKind.Local);
-            //session: end date is inclusive, hence adding one day.
+            // The end date is inclusive, hence adding one day.
             var dateTo = DateTime.SpecifyKind(args.DateTo?.AddDays(1) ?? DateTime.UtcNow.Date.AddDays(1), DateTimeKind.Local);
 
-            var lambda = await OrderServiceRepository.GetQueryableAsync();
+            var queryable = await OrderServiceRepository.GetQueryableAsync();
             // A null AccessionNumber lets every service through this first condition. Otherwise a
             // service matches on the accession number or on any of the listed StudyUids.
-            var filteredQuery = lambda.Where(s => (args.AccessionNumber == null || s.WorklistItems.Any(wl => wl.AccessionNumber == args.AccessionNumber))
+            var filteredQuery = queryable.Where(s => (args.AccessionNumber == null || s.WorklistItems.Any(wl => wl.AccessionNumber == args.AccessionNumber))
                 || (args.StudyUids != null && s.WorklistItems.Any(wl => args.StudyUids.Contains(wl.StudyUid.Value))))
                 .Where(s => (IgnoreBranchFilter(args) || (args.BranchIds == null || args.BranchIds.Contains(s.Branch.Id))))
                 .Where(s => (IgnoreDateFilter(args) || (s.CreationTime > dateFrom && s.CreationTime < dateTo)));
@@ -452,7 +451,7 @@ namespace Melteria.Ris.OrderService
             // Services flagged as requiring a performing physician cannot be created without one.
             if (entity.RequiredPerformingPhysician == true && entity.PerformingPhysician == null)
             {
-                return (Result<OrderServiceEntity>)Result.Fail(Localizer["ErrorCode:Ris:410", "PerformingPhysician", $"'{entity.ServiceName}'"]);
+                return Result.Fail(Localizer["ErrorCode:Ris:410", "PerformingPhysician", $"'{entity.ServiceName}'"]);
             }
 
             await OrderServiceRepository.InsertAsync(entity);
@@ -515,8 +514,7 @@ namespace Melteria.Ris.OrderService
                                             OrderServicePerformingPhysicianValueObject.Create(
                                                     args.PerformingPhysicianId.Value, args.PerformingPhysicianName)
                                          : entity.PerformingPhysician;
-            var updatedEntiy = await OrderServiceRepository.UpdateAsync(entity);
-            return Result.Ok(updatedEntiy);
+            return Result.Ok(await OrderServiceRepository.UpdateAsync(entity));
         }
 
         public async Task<Result> DeleteManyAsync(List<Guid> ids)
