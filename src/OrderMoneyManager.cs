@@ -127,10 +127,10 @@ public class OrderMoneyManager : DomainService
         // Tracking is off, so any change to the returned line item is not saved.
         using (orderMoneyRepository.DisableTracking())
         {
-            var OrderMoneyEntry = await orderMoneyRepository.GetAsync(x => x.OrderId == orderId);
+            var orderMoney = await orderMoneyRepository.GetAsync(x => x.OrderId == orderId);
             // A service with no line gives a failed Result; SingleOrDefault throws when it has more
             // than one.
-            var lineItem = OrderMoneyEntry.OrderServiceLineItems.SingleOrDefault(x => x.ServiceId == serviceId);
+            var lineItem = orderMoney.OrderServiceLineItems.SingleOrDefault(x => x.ServiceId == serviceId);
             return lineItem is null ? Result.Fail($"The order has no line item for service {serviceId}.") : Result.Ok(lineItem);
         }
     }
@@ -178,8 +178,8 @@ public class OrderMoneyManager : DomainService
     /// A percentage extra discount takes its reference from the patient net total at this point,
     /// after the line discounts. For example, 10% of a 900 net is 90.
     /// </summary>
-    private static OrderMoneyEntity AddExtraDiscountToCalculatedOrder(decimal extraDiscount, bool IsPercentageDiscount, OrderMoneyEntity order) =>
-        IsPercentageDiscount
+    private static OrderMoneyEntity AddExtraDiscountToCalculatedOrder(decimal extraDiscount, bool isPercentageDiscount, OrderMoneyEntity order) =>
+        isPercentageDiscount
         ? order.AddExtraDiscount(PercentageDiscount.Create(extraDiscount, order.OrderPatientNetTotalAmount, ""))
         : order.AddExtraDiscount(ValueDiscount.Create(extraDiscount, Currency.Egp, ""));
 
