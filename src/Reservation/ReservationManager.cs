@@ -551,7 +551,7 @@ public class ReservationManager(
 
     #endregion
 
-    #region Protected Methods
+    #region Private Methods
 
     private async Task<List<ReservationServiceEntity>> UpdateServicesAsync(
         List<CreateReservationServiceArgs> reservationServices,
@@ -638,11 +638,11 @@ public class ReservationManager(
 
     private async Task<Result> ChangeReservationStatusAsync(Guid reservationId, ReservationStatusEnum status)
     {
-        var isReservationCancelRequested = (await ReservationServiceRepository.GetQueryableAsync())
+        var allServicesHaveStatus = (await ReservationServiceRepository.GetQueryableAsync())
         .Where(x => x.ReservationId == reservationId)
         .All(x => x.Status == status);
 
-        if (isReservationCancelRequested)
+        if (allServicesHaveStatus)
         {
             var entity = await Repository.GetAsync(reservationId);
             entity.UpdateStatus(status);
